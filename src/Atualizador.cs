@@ -100,9 +100,9 @@ namespace MireLia
         public string Dentro(string rel)
         {
             // GetFullPath resolves any ".." or oddities left over, and the prefix check with a
-            // trailing "\\" rejects sibling folders like "jogo2".
-            string alvo = Path.GetFullPath(Path.Combine(PastaJogo, rel.Replace('/', '\\')));
-            if (!alvo.StartsWith(Path.GetFullPath(PastaJogo) + "\\", StringComparison.OrdinalIgnoreCase))
+            // trailing separator rejects sibling folders like "jogo2".
+            string alvo = Path.GetFullPath(Path.Combine(PastaJogo, rel.Replace('/', Path.DirectorySeparatorChar)));
+            if (!alvo.StartsWith(Path.GetFullPath(PastaJogo) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new FalhaAtualizacao("caminho fora da pasta do jogo: " + rel);
             return alvo;
         }

@@ -15,7 +15,7 @@ namespace MireLia
         /// Chave pública do assinador. Quem tem a privada é quem publica atualizações; o jogador só
         /// confia nesta. A privada NUNCA entra no launcher — fica no script que assina.
         /// </summary>
-        public const string CHAVE_PUBLICA = "<RSAKeyValue><Modulus>tYMmz9z9n+V7N3++aInNTZdxuWcomGBeh82DuuN5uuVbSEnwftJwGIFsDBuj+jbeeGHJuM9wS/LOW7m4kIgyPw2k0iD1a5zhHlvl1uFQGR+SacdhJlAlCGGw+sfSoQOkbryMHuSugzOzIiySKJ2fb1zKJGaOx0tcQ2WNDjpf2SV3i7HCKuTJQHfOw87YFISRZG6v/0DZsplm2PIO9b7+jn3t7UtHj4M5BZdvWtaxyGyiVa/yPHRDYKIG8Z8d1av/PC9y5mn7lVeqQ3yPhq9nqs0w+acTTB2Kzv0F/rqEW2DwfVKtiGPyzWtn3jqq1RNoYVvyuQdmgwYOE7T3rnOd/dZ3Cm7maWPU7IntukAhwonZM4HT3mhlhnB3WEXRBjs+E8oVZqBxJIbsPp9i27xMkx96winNk1MoDGkHHyBdb678Fcnmin7jrDQQ0L3mw5xrGU/nFtB2K0Utn/R3sbxVX4lTRmc2hNmkf/OW8fim9yRKgU/OOdNLyTAgnxr7gygV</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        public const string CHAVE_PUBLICA = "<RSAKeyValue><Modulus>tTIvyTsH9DjxSEr4mGo3Fhr4xzf6Y39CWe+esALFULnW0etmYLXceM5QvvW9e0zURtU3qF5jqoblfuKlvIQOSJgwzCXH8ZQ+hU1xLP1XKXRW7s/h3u0YCxIMzycpVvcXnrudlqYjhI8tT2Sb0Upc8o5n+gzo3jsH25lQpPuw63jmgRWUc2TNPeFN6wi18ytxVQUZn0gcjl9HwcWMTM9VF38bu8jWCl0r3+B8kahLLoG7eTFlJbmd3WYmSZYYp2LVud90pOvraPJxBkS665FbRoskfpBAHsbWlyU6mO1Iks04dQBkTlvhH4eud6/ONIxVJNfcYrwguKPAjIN9RfQ97lVJR2ZBW58cBQ1JN9n6j9ggOUHxW5/Vgy9N2iQaaCyrou58iS6GG7hU7i6LNi5HZtsJ3VsER++/I9kwOuqTNh2Oi7J5Ck4dTR2fv9MpT2ldcL44Em2DsnSB5C/iC83rRPm6kq9iIn9so8fcuE5HzS1dU0wmOhMS5OQY62vdaOTz</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
         public const string NOME_EXE = "MireLia.exe";
         public const string PASTA_JOGO = "jogo";

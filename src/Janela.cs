@@ -55,10 +55,9 @@ namespace MireLia
                 using (var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("imperium.ico"))
                 {
                     Icon = new Icon(s);
-                    // Building the first Icon consumed the stream, so it is rewound before the
-                    // 256x256 image is read.
-                    s.Position = 0;
-                    var imagem = new Icon(s, 256, 256).ToBitmap();
+                    // Mono closes the stream while building the first Icon, so the 256x256 image
+                    // is taken from that Icon instead of from the stream.
+                    var imagem = new Icon(Icon, 256, 256).ToBitmap();
                     var pb = new PictureBox { Image = imagem, SizeMode = PictureBoxSizeMode.Zoom, Bounds = new Rectangle(24, 24, 150, 150), BackColor = BREU };
                     Controls.Add(pb);
                 }
