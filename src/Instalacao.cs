@@ -112,9 +112,9 @@ namespace MireLia
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\MireLia"))
             {
                 string loc = k == null ? null : k.GetValue("InstallLocation") as string;
-                // Both sides are made full paths and trimmed of a final backslash, so "C:\x\" and
+                // Both sides are made full paths and trimmed of a final separator, so "C:\x\" and
                 // "C:\x" match. The entry is only removed when it points at this folder.
-                if (loc != null && string.Equals(Path.GetFullPath(loc).TrimEnd('\\'), Path.GetFullPath(pasta).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                if (loc != null && string.Equals(Path.GetFullPath(loc).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(pasta).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                 {
                     // The open handle is released before the tree is deleted.
                     k.Close();

@@ -74,7 +74,8 @@ namespace MireLia.Testes
         private string Instalar(string servidor)
         {
             string pasta = Path.Combine(tmp, "instalado");
-            Assert.Equal(0, Rodar(CopiaDoExe("MireLia-setup.exe"), "--silencioso --sem-atalhos --instalar-em \"" + pasta + "\" --servidor " + servidor));
+            // com a barra no fim, como vem de quem digita a pasta: a desinstalação ainda acha a entrada
+            Assert.Equal(0, Rodar(CopiaDoExe("MireLia-setup.exe"), "--silencioso --sem-atalhos --instalar-em \"" + pasta + "/\" --servidor " + servidor));
             return pasta;
         }
 
