@@ -282,9 +282,8 @@ namespace MireLia
             foreach (Entrada e in fila)
             {
                 string tmp = Path.Combine(PastaBaixando, e.Hash + ".part");
-                // Min caps an oversized .part at the expected size, because BaixarUm will discard
-                // and restart it anyway.
-                if (File.Exists(tmp)) baixados += Math.Min(new FileInfo(tmp).Length, e.Tamanho);
+                // An oversized .part counts as nothing, because BaixarUm will discard and restart it.
+                if (File.Exists(tmp) && new FileInfo(tmp).Length <= e.Tamanho) baixados += new FileInfo(tmp).Length;
             }
 
             // espaço: o pico é o que falta baixar + o que já está no lugar até todos serem trocados
@@ -399,7 +398,7 @@ namespace MireLia
             {
                 try
                 {
-                    if (string.Equals(Path.GetFullPath(p.MainModule.FileName), Path.GetFullPath(Path.Combine(PastaJogo, nome + ".exe")), StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(Path.GetFullPath(p.MainModule.FileName), Path.GetFullPath(ExeJogo(m)), StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
                 catch { return true; }   // não deixou olhar: tem alguma coisa ali, não arrisca
