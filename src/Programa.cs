@@ -17,7 +17,7 @@ namespace MireLia
             // liga TLS 1.2 e 1.3; se o sistema não aceitar o 1.3, fica só o 1.2
             try
             {
-                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | (SecurityProtocolType)12288; // TLS 1.3
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             }
             catch (NotSupportedException) { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
             ServicePointManager.DefaultConnectionLimit = 8;
