@@ -34,8 +34,8 @@ namespace MireLia
         public static string Instalar(string pasta, bool atalhos)
         {
             pasta = Path.GetFullPath(pasta);
-            string exe = Path.Combine(pasta, "MireLia.exe");
-            Directory.CreateDirectory(Path.Combine(pasta, "launcher"));
+            string exe = Path.Combine(pasta, Cfg.NOME_EXE);
+            Directory.CreateDirectory(Path.Combine(pasta, Cfg.PASTA_DADOS));
             string origem = Application.ExecutablePath;
             // Copying is skipped when this already is the installed exe, since a file can't be
             // copied over itself while it is running.
@@ -49,7 +49,7 @@ namespace MireLia
                 File.Move(novo, exe);
             }
             // marca: é isso que faz o "Aplicativos" do Windows desinstalar em vez de instalar de novo
-            File.WriteAllText(Path.Combine(Path.Combine(pasta, "launcher"), "instalacao.txt"),
+            File.WriteAllText(Path.Combine(Path.Combine(pasta, Cfg.PASTA_DADOS), Cfg.MARCA),
                 "MireLia instalado em " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + "\r\n");
 
             if (atalhos)
@@ -60,11 +60,11 @@ namespace MireLia
 
             // The key is under HKCU, so the entry appears in Apps without administrator rights and
             // only for this user.
-            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\MireLia"))
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Cfg.CHAVE_REG))
             {
                 k.SetValue("DisplayName", "MireLia");
                 k.SetValue("DisplayIcon", exe + ",0");
-                k.SetValue("DisplayVersion", "1.0.0");
+                k.SetValue("DisplayVersion", Cfg.VERSAO);
                 k.SetValue("Publisher", "MireLia");
                 k.SetValue("URLInfoAbout", "https://jogo.example");
                 k.SetValue("InstallLocation", pasta);
@@ -87,7 +87,7 @@ namespace MireLia
         public static void Desinstalar(string pasta)
         {
             // não quer apagar pasta errada: isto é uma instalação nossa?
-            if (!File.Exists(Path.Combine(Path.Combine(pasta, "launcher"), "instalacao.txt")))
+            if (!File.Exists(Path.Combine(Path.Combine(pasta, Cfg.PASTA_DADOS), Cfg.MARCA)))
                 throw new FalhaAtualizacao("esta pasta não parece uma instalação do MireLia: " + pasta);
 
             // A shortcut that can't be read or deleted must not stop the uninstall, so each one
@@ -109,7 +109,7 @@ namespace MireLia
                 catch { }
             }
 
-            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\MireLia"))
+            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(Cfg.CHAVE_REG))
             {
                 string loc = k == null ? null : k.GetValue("InstallLocation") as string;
                 // Both sides are made full paths and trimmed of a final separator, so "C:\x\" and
@@ -118,19 +118,19 @@ namespace MireLia
                 {
                     // The open handle is released before the tree is deleted.
                     k.Close();
-                    Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\MireLia", false);
+                    Registry.CurrentUser.DeleteSubKeyTree(Cfg.CHAVE_REG, false);
                 }
             }
 
             // apaga o jogo e a marca agora; o exe em uso e a pasta, um cmd apaga
             // logo depois que este processo terminar
-            string[] pastasDoJogo = { "jogo", "launcher" };
+            string[] pastasDoJogo = { Cfg.PASTA_JOGO, Cfg.PASTA_DADOS };
             foreach (string p in pastasDoJogo)
             {
                 string d = Path.Combine(pasta, p);
                 if (Directory.Exists(d)) Directory.Delete(d, true);
             }
-            string exeExterno = Path.Combine(pasta, "MireLia.exe");
+            string exeExterno = Path.Combine(pasta, Cfg.NOME_EXE);
             // The ping waits about two seconds, so this process has exited before its exe is
             // deleted. rmdir without /s only removes the folder once it is empty, so other files
             // left in it stay.

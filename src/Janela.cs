@@ -65,7 +65,7 @@ namespace MireLia
             catch { }
 
             Label marca = new Label { Text = "MIRELIA", Font = new Font("Georgia", 26f, FontStyle.Bold), ForeColor = OURO, AutoSize = true, Location = new Point(190, 40), BackColor = BREU };
-            Label versao = new Label { Text = "Launcher 1.0.0", Font = new Font("Georgia", 10f, FontStyle.Italic), ForeColor = CINZA, AutoSize = true, Location = new Point(194, 88), BackColor = BREU };
+            Label versao = new Label { Text = "Launcher " + Cfg.VERSAO, Font = new Font("Georgia", 10f, FontStyle.Italic), ForeColor = CINZA, AutoSize = true, Location = new Point(194, 88), BackColor = BREU };
             status = new Label { Text = "", Font = new Font("Segoe UI", 10f), ForeColor = OSSO, Bounds = new Rectangle(194, 114, 384, 54), BackColor = BREU };
             detalhe = new Label { Text = "", Font = new Font("Segoe UI", 8.5f), ForeColor = CINZA, Bounds = new Rectangle(194, 196, 384, 18), BackColor = BREU };
             barra = new Barra { Bounds = new Rectangle(194, 170, 384, 18) };

@@ -30,8 +30,8 @@ namespace MireLia
             string aqui = Path.GetDirectoryName(Path.GetFullPath(Application.ExecutablePath));
             // The exe only counts as installed if it has the install marker and is named
             // MireLia.exe. A renamed copy, or one in Downloads, goes through installation instead.
-            bool instalado = File.Exists(Path.Combine(Path.Combine(aqui, "launcher"), "instalacao.txt"))
-                             && string.Equals(Path.GetFileName(Application.ExecutablePath), "MireLia.exe", StringComparison.OrdinalIgnoreCase);
+            bool instalado = File.Exists(Path.Combine(Path.Combine(aqui, Cfg.PASTA_DADOS), Cfg.MARCA))
+                             && string.Equals(Path.GetFileName(Application.ExecutablePath), Cfg.NOME_EXE, StringComparison.OrdinalIgnoreCase);
             // The server address is checked before any mode runs, including uninstall.
             if (!op.ServidorValido())
             {
@@ -171,7 +171,7 @@ namespace MireLia
         {
             Atualizador at = new Atualizador(aqui, op);
             Log.Abrir(at.PastaDados);
-            Log.Info("launcher 1.0.0 em " + aqui + " (servidor " + op.Servidor + ")");
+            Log.Info("launcher " + Cfg.VERSAO + " em " + aqui + " (servidor " + op.Servidor + ")");
             // The pause gives a launcher that just restarted this one time to exit, so its
             // replaced files (*.velho) are no longer locked when they are deleted.
             Thread.Sleep(300);
