@@ -300,7 +300,7 @@ namespace MireLia
             Status("Baixando " + faltam.Count + " arquivo(s) (" + MB(totalBaixar) + ")...");
             Log.Info("baixando " + faltam.Count + " arquivos, " + totalBaixar + " bytes");
 
-            Queue<Entrada> fila2 = new Queue<Entrada>(fila);
+            Queue<Entrada> pendentes = new Queue<Entrada>(fila);
             object trava = new object();
             Exception erro = null;
             int threads = Math.Min(Cfg.DOWNLOADS_JUNTOS, fila.Count);
@@ -314,7 +314,7 @@ namespace MireLia
                         Entrada e;
                         // Once one thread fails, the others stop taking new work but finish their
                         // current file.
-                        lock (trava) { if (erro != null || fila2.Count == 0) return; e = fila2.Dequeue(); }
+                        lock (trava) { if (erro != null || pendentes.Count == 0) return; e = pendentes.Dequeue(); }
                         try
                         {
                             string tmp = Path.Combine(PastaBaixando, e.Hash + ".part");

@@ -215,17 +215,17 @@ namespace MireLia
             bool pronto = false;
             DateTime inicio = DateTime.Now;
             at.Status = j.Status;
-            at.Progresso = delegate(long antes, long total)
+            at.Progresso = delegate(long feito, long total)
             {
                 // If the total is zero or unknown, the update is skipped, which avoids dividing by
                 // zero.
                 if (total <= 0) return;
-                j.Progresso((double)antes / total);
+                j.Progresso((double)feito / total);
                 // Elapsed time has a floor of half a second, so the speed shown at the start isn't
                 // huge. For example, 10 MB after 0.1 s shows 20 MB/s, not 100.
                 double s = Math.Max(0.5, (DateTime.Now - inicio).TotalSeconds);
                 if (total > 1000)
-                    j.Detalhe(Atualizador.MB(antes) + " de " + Atualizador.MB(total) + "  (" + Atualizador.MB((long)(antes / s)) + "/s)");
+                    j.Detalhe(Atualizador.MB(feito) + " de " + Atualizador.MB(total) + "  (" + Atualizador.MB((long)(feito / s)) + "/s)");
             };
 
             Action rodar = null;
