@@ -350,10 +350,9 @@ namespace MireLia
                 // State is saved even on failure, so files that were already placed aren't hashed
                 // again next time.
                 est.Gravar();   // o que entrou certo não precisa ser baixado de novo na próxima vez
-                IOException io = erro as IOException;
                 // IO and access errors are reported as a possibly open game, since locked files
                 // are the usual cause of them.
-                if (io != null || erro is UnauthorizedAccessException)
+                if (erro is IOException || erro is UnauthorizedAccessException)
                     throw new FalhaAtualizacao("não consegui gravar um arquivo (o jogo está aberto?): " + erro.Message);
                 throw erro;
             }

@@ -228,8 +228,7 @@ namespace MireLia
                     j.Detalhe(Atualizador.MB(feito) + " de " + Atualizador.MB(total) + "  (" + Atualizador.MB((long)(feito / s)) + "/s)");
             };
 
-            Action rodar = null;
-            rodar = delegate
+            Action rodar = delegate
             {
                 // pronto is reset first, so a click during a run doesn't launch a game that is
                 // mid-update.
