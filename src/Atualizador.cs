@@ -283,7 +283,8 @@ namespace MireLia
             {
                 string tmp = Path.Combine(PastaBaixando, e.Hash + ".part");
                 // An oversized .part counts as nothing, because BaixarUm will discard and restart it.
-                if (File.Exists(tmp) && new FileInfo(tmp).Length <= e.Tamanho) baixados += new FileInfo(tmp).Length;
+                FileInfo fi = new FileInfo(tmp);
+                if (fi.Exists && fi.Length <= e.Tamanho) baixados += fi.Length;
             }
 
             // espaço: o pico é o que falta baixar + o que já está no lugar até todos serem trocados
